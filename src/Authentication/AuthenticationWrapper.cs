@@ -51,9 +51,11 @@ public class AuthenticationWrapper
         }
         RhinoApp.WriteLine("To continue using the nesting service, please register or sign in.");
 
-        // ForceSignInSync can return null, so this line throws NullReferenceException when sign-in
-        // fails.
         var userContext = ForceSignInSync();
+        if (userContext == null)
+        {
+            return null;
+        }
         return new User { Name = userContext.EmailAddress, AuthorizationToken = userContext.AccessToken };
     }
 

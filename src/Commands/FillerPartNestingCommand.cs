@@ -4,6 +4,7 @@ using Telletra.Util;
 using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
+using System;
 using System.Linq;
 
 namespace Telletra.Commands
@@ -84,9 +85,8 @@ namespace Telletra.Commands
             }
 
             (var svg, var sheetCorner, var placeCuttingPlansAtWorldOrigin, var cuttingPlanId, var cuttingPlanOptimizationId) = optimizationResult;
-            // replaceParts is false, so placed filler parts are added alongside the existing
-            // geometry.
-            fillerPartNestingHandler.PlaceFillerParts(svg, sheetCorner, doc, placeCuttingPlansAtWorldOrigin, replaceParts: false);
+            // createNewLayer is false, so placed filler parts are added on the current layer.
+            fillerPartNestingHandler.PlaceFillerParts(svg, sheetCorner, doc, placeCuttingPlansAtWorldOrigin, createNewLayer: false);
 
             fillerPartNestingHandler.DisplayNestingResultDialog(cuttingPlanId, cuttingPlanOptimizationId);
             // The parts list goes to a fixed file name, so a later run overwrites the earlier list

@@ -43,7 +43,7 @@ namespace Telletra.Commands
             }
 
             var geometryInputCollector = new GeometryInputCollector();
-            var geometryOptions = new RegularNestingOptions();
+            var geometryOptions = new Util.RegularNestingOptions();
             List<CurveObject> curveObjects;
 
             // geometryOptions is passed by ref and may be updated by the prompts; later steps use

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace Telletra.Util
@@ -18,6 +20,21 @@ namespace Telletra.Util
             };
             result = JsonConvert.DeserializeObject<T>(@this, settings);
             return success;
+        }
+
+        /// <summary>
+        /// Flattens a tree depth-first: each item, then the items below it.
+        /// </summary>
+        public static IEnumerable<T> Traverse<T>(this IEnumerable<T> items, Func<T, IEnumerable<T>> childSelector)
+        {
+            foreach (var item in items)
+            {
+                yield return item;
+                foreach (var child in childSelector(item).Traverse(childSelector))
+                {
+                    yield return child;
+                }
+            }
         }
     }
 }

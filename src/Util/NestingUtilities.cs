@@ -187,6 +187,8 @@ namespace Telletra.Util
 
 			foreach (SvgPathSegment segment in segments)
 			{
+				// Svg fills only End when parsing: a segment starts where the one before it ended.
+				segment.Start = segment is SvgMoveToSegment ? segment.End : lastEnd;
 				if (segment is SvgMoveToSegment)
 				{
 					// move to
@@ -493,10 +495,9 @@ namespace Telletra.Util
 
             foreach(Point3d p3dRaw in ptsRaw)
             {
-				// Point3d is a struct and the foreach variable is a copy, so this Transform call
-				// does not change the value that is added next.
-				p3dRaw.Transform(transform);
-				preparedCoordList.Add(new Point3d(p3dRaw));
+				var p3d = new Point3d(p3dRaw);
+				p3d.Transform(transform);
+				preparedCoordList.Add(p3d);
 			}
 
 			// The last computed end point is swapped for the exact SVG end, so float drift cannot
