@@ -274,7 +274,7 @@ namespace Services
             return geometry;
         }
 
-        private static float Param(JToken parameters, string name) => (float?)parameters?[name] ?? 20f;
+        private static float Param(JToken parameters, string name) => (parameters as JObject)?[name]?.Value<float?>() ?? 20f;
 
         /// <summary>Places each part's bounding box in rows inside the sheet's bounding box, with the
         /// sheet padding at its edge and the part spacing between parts; a part that does not fit keeps
@@ -395,7 +395,7 @@ namespace Services
         }
 
         private static string D(List<PointF> polygon) =>
-            string.Join(" ", polygon.Select((p, i) => (i == 0 ? "M" : "L") + p.X.ToString("0.###", Invariant) + " " + p.Y.ToString("0.###", Invariant))) + " Z";
+            string.Join(" ", polygon.Concat(polygon.Take(1)).Select((p, i) => (i == 0 ? "M" : "L") + p.X.ToString("0.###", Invariant) + " " + p.Y.ToString("0.###", Invariant))) + " Z";
 
         /// <summary>The geometry as the plug-in reads it: a path id="sheet" and a group id="fillerParts"
         /// of paths; the parts in a group of their own.</summary>
