@@ -113,7 +113,7 @@ namespace Rhino.UI
                 var inputs = new List<Control>();
                 RhinoApp.WriteLine("== " + dialog.Title + " ==");
                 foreach (var line in Render(dialog.Content, inputs)) RhinoApp.WriteLine(line);
-                RhinoApp.WriteLine("(N=value sets input N, N presses button N or opens expander N, an empty line presses the default button, close closes)");
+                RhinoApp.WriteLine("(N=value: set input N; N: press button N or open expander N; empty line: default button; close)");
                 int baseline = UiThread.Pending;
                 var input = UiThread.ReadLine(() => handler.Closed);
                 if (input == null || input.Trim().Equals("close", StringComparison.OrdinalIgnoreCase))
