@@ -416,13 +416,6 @@ namespace Rhino.Geometry
                         yield return new Point3d(p.X + t * rx, p.Y + t * ry, p.Z);
                 }
         }
-
-        internal double SignedArea()
-        {
-            double a = 0;
-            for (int i = 0; i + 1 < Pts.Count; i++) a += Pts[i].X * Pts[i + 1].Y - Pts[i + 1].X * Pts[i].Y;
-            return a / 2;
-        }
     }
 
     public class PolyCurve : Curve

@@ -17,7 +17,6 @@ namespace Rhino
     {
         public static void WriteLine(string message) => Console.WriteLine(message);
         public static void WriteLine(string format, params object[] args) => Console.WriteLine(format, args);
-        public static void Write(string message) => Console.Write(message);
         public static IntPtr MainWindowHandle() => IntPtr.Zero;
 
         /// <summary>Runs the registered command with that English name on the active document and
