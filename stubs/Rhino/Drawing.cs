@@ -47,8 +47,7 @@ namespace RhinoHost
                     }
                 }
                 if (tokens[3] == "closed" && points[0].DistanceTo(points[points.Count - 1]) > 0) points.Add(points[0]);
-                var curve = Curve.JoinCurves(Enumerable.Range(0, points.Count - 1).Select(i => (Curve)new Line(points[i], points[i + 1]).ToNurbsCurve()))[0];
-                var id = doc.Objects.AddCurve(curve, new ObjectAttributes { Name = tokens[1], LayerIndex = doc.Layers.FindName(tokens[2]).Index });
+                var id = doc.Objects.AddCurve(new PolylineCurve(points), new ObjectAttributes { Name = tokens[1], LayerIndex = doc.Layers.FindName(tokens[2]).Index });
                 foreach (var g in groupNames)
                 {
                     if (!groups.ContainsKey(g)) groups[g] = doc.Groups.Add();
