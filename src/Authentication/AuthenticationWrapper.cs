@@ -99,8 +99,8 @@ public class AuthenticationWrapper
                     {
                         var refreshedToken = new RopcAuthenticationService().GetTokenUsingRefreshToken(token.RefreshToken);
                         // The refreshed token is not written back to the store, and the context
-                        // carries the fixed name "User".
-                        return new Tuple<bool, UserContext>(true, new UserContext { Name = "User", AccessToken = refreshedToken.AccessToken });
+                        // carries the fixed name "User" where SignInSync reads the name.
+                        return new Tuple<bool, UserContext>(true, new UserContext { EmailAddress = "User", AccessToken = refreshedToken.AccessToken });
                     }
                     catch (Exception e)
                     {

@@ -74,6 +74,7 @@ namespace Telletra.Tests
 
                 Store(issued.AccessToken, issued.RefreshToken, DateTime.Now.AddHours(-2));
                 user = AuthenticationWrapper.Instance.SignInSync(false);
+                Assert.Equal("User", user.Name);
                 Assert.NotNull(user.AuthorizationToken);
                 Assert.NotEqual(issued.AccessToken, user.AuthorizationToken);
 
