@@ -44,7 +44,7 @@ namespace Services
         private static readonly Dictionary<string, User> accessTokens = new Dictionary<string, User>(), refreshTokens = new Dictionary<string, User>();
         private static readonly Dictionary<Guid, JObject> records = new Dictionary<Guid, JObject>();
         private static readonly Dictionary<Guid, Geometry> geometries = new Dictionary<Guid, Geometry>();
-        private static string host;
+        private static string host, tokensFile;
 
         private static List<string> Tokens(string line) =>
             Regex.Matches(line, "\"[^\"]*\"|\\S+").Cast<Match>().Select(m => m.Value.Trim('"')).ToList();
@@ -64,6 +64,13 @@ namespace Services
                 else if (t.Count >= 3 && t[0] == "invite") invites[t[1]] = t[2];
                 else if (t.Count >= 4 && t[0] == "message") messages.Add(new[] { t[1], t[2], t[3] });
                 else if (t.Count >= 4 && t[0] == "filler") catalogue.Add(Tuple.Create(t[1], new SizeF(float.Parse(t[2], Invariant), float.Parse(t[3], Invariant))));
+            }
+            // The tokens it issues are kept beside the data file, so they outlive a restart.
+            tokensFile = Path.ChangeExtension(data, ".tokens.txt");
+            foreach (var t in File.Exists(tokensFile) ? File.ReadAllLines(tokensFile).Select(Tokens) : Enumerable.Empty<List<string>>())
+            {
+                var user = users.FirstOrDefault(u => u.Email == t[2]);
+                if (user != null) (t[0] == "access" ? accessTokens : refreshTokens)[t[1]] = user;
             }
             host = $"http://127.0.0.1:{port}/";
             var listener = new HttpListener();
@@ -195,6 +202,7 @@ namespace Services
             var refresh = Guid.NewGuid().ToString("N");
             accessTokens[access] = user;
             refreshTokens[refresh] = user;
+            File.AppendAllLines(tokensFile, new[] { $"access {access} {user.Email}", $"refresh {refresh} {user.Email}" });
             return Json(new { access_token = access, token_type = "Bearer", expires_in = 3600, refresh_token = refresh });
         }
 

@@ -93,17 +93,20 @@ namespace Telletra.Tests
         }
     }
 
-    /// <summary>The services stand-in on a free port of this machine.</summary>
+    /// <summary>The services stand-in on a free port of this machine, with a copy of its data file of
+    /// its own, or with the data file of an earlier one (a restart).</summary>
     internal class Services : IDisposable
     {
         private readonly Session session;
-        public readonly string Url;
+        public readonly string Url, Data;
 
-        public Services()
+        public Services(string data = null)
         {
+            Data = data ?? Path.Combine(Stubs.TempDir(), "data.txt");
+            if (data == null) File.Copy(Path.Combine(Path.GetDirectoryName(Stubs.Exe("Services")), "data.txt"), Data);
             int port = Stubs.FreePort();
             Url = $"http://127.0.0.1:{port}/";
-            session = new Session(Stubs.Exe("Services"), "--port " + port);
+            session = new Session(Stubs.Exe("Services"), $"--port {port} --data \"{Data}\"");
             session.WaitFor("Services listening");
         }
 

@@ -28,21 +28,23 @@ namespace Telletra.Tests
         [Fact]
         public void LoadsThePlugInWithItsCommandsAndKeepsItsSettingsForTheNextSession()
         {
+            var dir = NewDrawing();
+            string data;
             using (var services = new Services())
+            using (var rhino = new RhinoHost(dir, services.Url))
             {
-                var dir = NewDrawing();
-                using (var rhino = new RhinoHost(dir, services.Url))
-                {
-                    Assert.All(new[] { "TelletraSignIn", "TelletraSignOut", "TelletraDemandPortal", "TelletraChangePassword",
-                        "TelletraConnectBuyer", "TelletraNest", "debug_telletra_fillerpartnesting" }, name => Assert.Contains(name, rhino.Output));
-                    rhino.SignIn().Finish();
-                }
-                using (var rhino = new RhinoHost(dir, services.Url))
-                {
-                    var output = rhino.Send("TelletraSignIn").WaitFor("TelletraSignIn: Success");
-                    Assert.Contains("Signed in successfully. Welcome anna@example.com!", output);
-                    Assert.DoesNotContain("== Sign In ==", output);
-                }
+                Assert.All(new[] { "TelletraSignIn", "TelletraSignOut", "TelletraDemandPortal", "TelletraChangePassword",
+                    "TelletraConnectBuyer", "TelletraNest", "debug_telletra_fillerpartnesting" }, name => Assert.Contains(name, rhino.Output));
+                rhino.SignIn().Finish();
+                data = services.Data;
+            }
+            using (var services = new Services(data))
+            using (var rhino = new RhinoHost(dir, services.Url))
+            {
+                var output = rhino.Send("TelletraSignIn").WaitFor("TelletraSignIn: Success");
+                Assert.Contains("Signed in successfully. Welcome anna@example.com!", output);
+                Assert.DoesNotContain("== Sign In ==", output);
+                rhino.Send("TelletraConnectBuyer", "1=ACME-7731", "").WaitFor("Successfully connected to ACME Furniture GmbH");
             }
         }
 
