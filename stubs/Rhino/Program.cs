@@ -72,7 +72,10 @@ namespace RhinoHost
                 RhinoApp.WriteLine("Command:");
                 var line = UiThread.ReadLine();
                 if (line == null) break;
-                if (line.Trim().Length > 0) RhinoApp.RunScript(line, false);
+                if (line.Trim().Length == 0) continue;
+                RhinoApp.RunScript(line, false);
+                // What the command left under way (a result dialog, a parts list) finishes first.
+                UiThread.RunUntilQuiet(TimeSpan.FromSeconds(1));
             }
             Drawing.Save(RhinoDoc.ActiveDoc, drawing);
         }

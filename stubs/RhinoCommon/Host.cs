@@ -141,6 +141,21 @@ namespace Rhino.Runtime
             }
         }
 
+        /// <summary>Runs posted work until none has come in for the quiet time: the work that a command
+        /// started and did not await arrives and runs before the host reads on.</summary>
+        public static void RunUntilQuiet(TimeSpan quiet)
+        {
+            while (true)
+            {
+                if (RunOne()) continue;
+                lock (gate)
+                {
+                    if (work.Count > 0) continue;
+                    if (!Monitor.Wait(gate, quiet)) return;
+                }
+            }
+        }
+
         /// <summary>The next input line, running posted work while waiting; null at the end of input
         /// or once stopWaiting says so.</summary>
         public static string ReadLine(Func<bool> stopWaiting = null)

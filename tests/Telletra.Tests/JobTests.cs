@@ -155,12 +155,12 @@ namespace Telletra.Tests
             using (var services = new Services())
             {
                 var dir = NewDrawing();
-                using (var rhino = new RhinoHost(dir, services.Url).SignIn())
+                using (var rhino = new RhinoHost(dir, services.Url))
                 {
-                    rhino.Send("debug_telletra_fillerpartnesting").WaitFor("== Nesting Settings ==");
-                    rhino.Send("").WaitFor("Select your parts, including the sheet");
-                    rhino.Send("sheet inside").WaitFor("== Nesting Information ==");
-                    rhino.Send("3").Finish();
+                    var output = rhino.Send("TelletraSignIn", "2=anna@example.com", "3=secret123", "",
+                        "debug_telletra_fillerpartnesting", "", "sheet inside", "3").Finish();
+                    Assert.Contains("== Nesting Information ==", output);
+                    Assert.DoesNotContain("Unknown command", output);
                 }
                 var drawing = RhinoHost.Drawing(dir);
                 Assert.Contains("curve filler1_", drawing);
