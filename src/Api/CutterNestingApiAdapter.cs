@@ -34,7 +34,7 @@ public class CutterNestingApiAdapter : NestingApiAdapter
         var cutterIdsJson = await GetRequest(endpoint, false);
         // A body that is not a JSON string array makes Newtonsoft throw before the null check
         // runs.
-        var cutterIds = JsonConvert.DeserializeObject<string[]>(cutterIdsJson);
+        var cutterIds = JsonConvert.DeserializeObject<string[]>(cutterIdsJson ?? "");
         if (cutterIds == null || cutterIds.Length == 0)
         {
             throw new NestingApiException("Could not parse server response.");
@@ -46,7 +46,7 @@ public class CutterNestingApiAdapter : NestingApiAdapter
     {
         string endpoint = CUTTER_ENDPOINT + $"/{cutterId}/" + MANUFACTURING_PARAMS_ENDPOINT;
         var manufactureParamsJson = await GetRequest(endpoint, false);
-        var manufactureParams = JsonConvert.DeserializeObject<ManufacturingParamsDto>(manufactureParamsJson);
+        var manufactureParams = JsonConvert.DeserializeObject<ManufacturingParamsDto>(manufactureParamsJson ?? "");
         if (manufactureParams == null)
         {
             throw new NestingApiException("Could not parse server response.");
@@ -58,7 +58,7 @@ public class CutterNestingApiAdapter : NestingApiAdapter
     {
         string endpoint = CUTTER_ENDPOINT + $"/{cutterId}/" + NESTING_PARAMS_ENDPOINT;
         var nestingParamsJson = await GetRequest(endpoint, false);
-        var nestingParams = JsonConvert.DeserializeObject<NestingParamsDto>(nestingParamsJson);
+        var nestingParams = JsonConvert.DeserializeObject<NestingParamsDto>(nestingParamsJson ?? "");
         if (nestingParams == null)
         {
             throw new NestingApiException("Could not parse server response.");

@@ -119,9 +119,9 @@ namespace Telletra.Api
             while (state == OPTIMIZATION_STATE_PENDING || state == OPTIMIZATION_STATE_PROCESSING)
             {
                 var result = await GetRequest(CUTTING_PLAN_OPTIMIZATION_ENDPOINT + $"/{cuttingPlanOptimizationId}");
-                // GetRequest returns null on an HTTP error, and deserialising null yields null, so
-                // a failed poll lands on the throw below.
-                optimization = JsonConvert.DeserializeObject<GetCuttingPlanOptimizationResponseDto>(result);
+                // GetRequest returns null on an HTTP error, and deserialising an empty text yields
+                // null, so a failed poll lands on the throw below.
+                optimization = JsonConvert.DeserializeObject<GetCuttingPlanOptimizationResponseDto>(result ?? "");
                 if (optimization == null)
                 {
                     throw new NestingApiException();
@@ -190,7 +190,7 @@ namespace Telletra.Api
         public async Task<IEnumerable<Guid>> GetFillerPartIds(Guid cuttingPlanOptimizationId)
         {
             var result = await GetRequest($"{FILLER_PART_INSTANCE_ENDPOINT}?optimizationId={cuttingPlanOptimizationId}");
-            var fillerPartIds = JsonConvert.DeserializeObject<IEnumerable<Guid>>(result);
+            var fillerPartIds = JsonConvert.DeserializeObject<IEnumerable<Guid>>(result ?? "");
             if (fillerPartIds == null)
             {
                 Console.WriteLine("Could not parse filler part instance list response.");

@@ -53,7 +53,8 @@ namespace Telletra.Api
             while (state == OPTIMIZATION_STATE_PENDING || state == OPTIMIZATION_STATE_PROCESSING)
             {
                 var result = await GetRequest(NESTING_ORDER_ENDPOINT + $"/{nestingOrderId}");
-                var nestingOrder = JsonConvert.DeserializeObject<GetNestingOrderResponseDto>(result);
+                // GetRequest returns null on an HTTP error; an empty text deserializes to null.
+                var nestingOrder = JsonConvert.DeserializeObject<GetNestingOrderResponseDto>(result ?? "");
                 if (nestingOrder == null)
                 {
                     throw new NestingApiException();
@@ -68,7 +69,7 @@ namespace Telletra.Api
             }
 
             var positioningUrl = NESTING_ORDER_ENDPOINT + $"/{nestingOrderId}/{NESTING_ORDER_POSITIONING_ENDPOINT}";
-            var positioning = JsonConvert.DeserializeObject<Positioning>(await GetRequest(positioningUrl));
+            var positioning = JsonConvert.DeserializeObject<Positioning>(await GetRequest(positioningUrl) ?? "");
             if (positioning == null)
             {
                 throw new NestingApiException("Could not parse server response.");
@@ -83,7 +84,8 @@ namespace Telletra.Api
             while (state == OPTIMIZATION_STATE_PENDING || state == OPTIMIZATION_STATE_PROCESSING)
             {
                 var result = await GetRequest(NESTING_ORDER_ENDPOINT + $"/{nestingOrderId}");
-                var nestingOrder = JsonConvert.DeserializeObject<GetNestingOrderResponseDto>(result);
+                // GetRequest returns null on an HTTP error; an empty text deserializes to null.
+                var nestingOrder = JsonConvert.DeserializeObject<GetNestingOrderResponseDto>(result ?? "");
                 if (nestingOrder == null)
                 {
                     throw new NestingApiException();
@@ -100,7 +102,7 @@ namespace Telletra.Api
             // The query value is the integer itself; for example, 5 gives
             // "...result/cuttingplan?tightenSheet=5".
             var cuttingPlanUrl = NESTING_ORDER_ENDPOINT + $"/{nestingOrderId}/" + NESTING_ORDER_CUTTING_PLAN_RESULT_ENDPOINT + sheetShrinking.ToString();
-            string cuttingPlanResponse = JsonConvert.DeserializeObject<string>(await GetRequest(cuttingPlanUrl));
+            string cuttingPlanResponse = JsonConvert.DeserializeObject<string>(await GetRequest(cuttingPlanUrl) ?? "");
             if (cuttingPlanResponse == null) 
             {
                 throw new NestingApiException("Could not parse server response.");

@@ -12,12 +12,13 @@ namespace Telletra.Api
         public UserMessageApiAdapter(string authToken) : base(authToken) {}
 
         /// <summary>
-        /// GetRequest returns null on an HTTP error, which ends in the parse exception below.
+        /// GetRequest returns null on an HTTP error, which ends in the parse exception below, as an
+        /// empty text deserializes to null.
         /// </summary>
         public async Task<UserMessage> GetUserMessage(Guid userMessageId)
         {
             var url = USER_MESSAGE_ENDPOINT + $"/{userMessageId}";
-            var userMessage = JsonConvert.DeserializeObject<UserMessage>(await GetRequest(url));
+            var userMessage = JsonConvert.DeserializeObject<UserMessage>(await GetRequest(url) ?? "");
             if (userMessage == null)
             {
                 throw new NestingApiException("Could not parse server response.");

@@ -135,8 +135,9 @@ public class AuthenticationWrapper
 
     private UserContext legacySignIn()
     {
+        // A stored token is used only while it lasts: an expired one whose refresh failed leads here.
         var token = TokenStore.GetToken();
-        if (token != null)
+        if (token != null && token.IssueDate.AddSeconds(token.ExpiresIn) > DateTime.Now)
         {
             return AuthenticationUtils.UserInfoFromToken(token.AccessToken);
         }

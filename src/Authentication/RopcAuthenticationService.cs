@@ -69,8 +69,9 @@ public class RopcAuthenticationService
         var response = Task.Run(async () => await httpClient.PostAsync(url, new FormUrlEncodedContent(data)))
             .Result;
 
-        // The body is deserialized regardless of HTTP status, so an error reply produces a token
-        // with null fields instead of an exception.
+        // An error reply throws, so the caller falls back to a sign-in instead of a token with null
+        // fields.
+        response.EnsureSuccessStatusCode();
         TokenResponse tokenResponse =
             JsonConvert.DeserializeObject<TokenResponse>(Task.Run(async () => await response.Content.ReadAsStringAsync()).Result);
         tokenResponse.IssueDate = System.DateTime.Now;

@@ -56,7 +56,7 @@ namespace Telletra.Tests
                 .WithIssueDate(issued));
 
         [Fact]
-        public void LegacySilentSignInUsesRefreshesOrFallsBackFromTheKeptToken()
+        public void LegacySilentSignInUsesOrRefreshesTheKeptTokenElseAsksAgain()
         {
             using (var services = new Services())
             {
@@ -78,9 +78,14 @@ namespace Telletra.Tests
                 Assert.NotNull(user.AuthorizationToken);
                 Assert.NotEqual(issued.AccessToken, user.AuthorizationToken);
 
+                Store(issued.AccessToken, "unknown", DateTime.Now.AddHours(-2));
+                PlugInSetup.WithInput("close\n", () => user = AuthenticationWrapper.Instance.SignInSync(false));
+                Assert.Null(user);
+
+                Store(issued.AccessToken, issued.RefreshToken, DateTime.Now.AddHours(-2));
                 Config.AuthenticationConfig = new LocalAuthenticationConstants("http://127.0.0.1:9/");
-                user = AuthenticationWrapper.Instance.SignInSync(false);
-                Assert.Equal(issued.AccessToken, user.AuthorizationToken);
+                PlugInSetup.WithInput("close\n", () => user = AuthenticationWrapper.Instance.SignInSync(false));
+                Assert.Null(user);
             }
         }
 
@@ -192,6 +197,25 @@ namespace Telletra.Tests
                 state = "mystery";
                 Assert.Empty((await orders.GetPositioningForNestingOrder(Guid.NewGuid())).PartPositionings);
                 Assert.EndsWith("non success state: mystery", (await Assert.ThrowsAsync<NestingApiException>(() => optimizations.GetOptimizedCuttingPlanGeometry(Guid.NewGuid()))).Message);
+            }
+        }
+
+        [Fact]
+        public async Task FailedReadsRaiseTheServiceError()
+        {
+            var failingOrder = Guid.NewGuid();
+            using (new Responder(r => r.Url.AbsolutePath.EndsWith("/" + failingOrder) || !r.Url.AbsolutePath.Contains("NestingOrder")
+                || r.Url.AbsolutePath.EndsWith("positioning") || r.Url.AbsolutePath.EndsWith("cuttingplan")
+                ? Tuple.Create(500, "") : Tuple.Create(200, "{\"state\":\"success\"}")))
+            {
+                var orders = new RegularNestingNestingApiAdapter("token");
+
+                await Assert.ThrowsAsync<NestingApiException>(() => orders.GetPositioningForNestingOrder(failingOrder));
+                await Assert.ThrowsAsync<NestingApiException>(() => orders.GetPositioningForNestingOrder(Guid.NewGuid()));
+                await Assert.ThrowsAsync<NestingApiException>(() => orders.GetCuttingPlanIdForNestingOrder(Guid.NewGuid(), 0));
+                await Assert.ThrowsAsync<NestingApiException>(() => new UserMessageApiAdapter("token").GetUserMessage(Guid.NewGuid()));
+                await Assert.ThrowsAsync<NestingApiException>(() => new CutterNestingApiAdapter("token").GetCutterId());
+                await Assert.ThrowsAsync<NestingApiException>(() => new FillerPartNestingNestingApiAdapter("token").GetFillerPartIds(Guid.NewGuid()));
             }
         }
 
