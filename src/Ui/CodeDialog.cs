@@ -46,15 +46,13 @@ namespace Telletra.Ui
                 var response = await ApiAdapter.RedeemCode(code);
                 if (response.IsSuccessStatusCode)
                 {
-                    // After Close the handler still runs on, restoring the layout and setting the
-                    // error text on the closed dialog.
                     Result = DialogResult.Ok;
                     Close();
+                    return;
                 }
 
                 // Replace spinner with textbox
                 Content = layout;
-                // Also reached on success, after Close, so the message text is set in both cases.
                 messageBox.Text = "The request had the following error: " + response.ReasonPhrase;
             };
             DefaultButton = okBtn;

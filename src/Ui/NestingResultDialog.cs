@@ -143,13 +143,13 @@ namespace Telletra.Ui
             {
                 new
                 {
-                    // Savings here is (original - optimized) / original, e.g. 0.20 to 0.15 gives
-                    // 0.25; the rows below use the opposite sign. A zero original gives NaN or
-                    // infinity.
+                    // Share is a fraction, written in percent. Savings in every row is
+                    // (original - optimized) / original, e.g. 0.20 to 0.15 gives 0.25. A zero
+                    // original gives NaN or infinity.
                     StatsName = "Waste in %",
-                    Original = originalStats.Share,
-                    Optimized = optimizedStats.Share,
-                    Difference = Math.Round(optimizedStats.Share - originalStats.Share, 2),
+                    Original = originalStats.Share * 100,
+                    Optimized = optimizedStats.Share * 100,
+                    Difference = Math.Round((optimizedStats.Share - originalStats.Share) * 100, 2),
                     Savings = Math.Round((originalStats.Share - optimizedStats.Share) / originalStats.Share, 2)
                 },
                 new
@@ -158,7 +158,7 @@ namespace Telletra.Ui
                     Original = originalStats.ContourLength,
                     Optimized = optimizedStats.ContourLength,
                     Difference = Math.Round(optimizedStats.ContourLength - originalStats.ContourLength, 2),
-                    Savings = Math.Round((optimizedStats.ContourLength - originalStats.ContourLength) / originalStats.ContourLength, 2)
+                    Savings = Math.Round((originalStats.ContourLength - optimizedStats.ContourLength) / originalStats.ContourLength, 2)
                 },
                 new
                 {
@@ -166,7 +166,7 @@ namespace Telletra.Ui
                     Original = originalStats.CutDuration,
                     Optimized = optimizedStats.CutDuration,
                     Difference = Math.Round(optimizedStats.CutDuration - originalStats.CutDuration, 2),
-                    Savings = Math.Round((optimizedStats.CutDuration - originalStats.CutDuration) / originalStats.CutDuration, 2)
+                    Savings = Math.Round((originalStats.CutDuration - optimizedStats.CutDuration) / originalStats.CutDuration, 2)
                 },
                 new
                 {
@@ -174,7 +174,7 @@ namespace Telletra.Ui
                     Original = originalStats.OverallArea,
                     Optimized = optimizedStats.OverallArea,
                     Difference = Math.Round(optimizedStats.OverallArea - originalStats.OverallArea, 2),
-                    Savings = Math.Round((optimizedStats.OverallArea - originalStats.OverallArea) / originalStats.OverallArea, 2)
+                    Savings = Math.Round((originalStats.OverallArea - optimizedStats.OverallArea) / originalStats.OverallArea, 2)
                 }
             };
             // Write errors propagate out of the click handler; the dialog is then not closed.

@@ -66,10 +66,16 @@ namespace Telletra.Util
         {
             // Flattening to XY first keeps the sheet test and the SVG export in plan view.
             IEnumerable<Curve> curves = partsAndSheet.Select(curve => Curve.ProjectToPlane(curve.CurveGeometry, Plane.WorldXY)); 
+            // A cancelled pick leaves nothing to optimize.
+            if (!curves.Any())
+            {
+                return null;
+            }
             var (sheet, filler_parts) = parseSheetAndParts(curves);
             // Turns the part outlines into faces, then rebuilds them as joined outer edges, so
-            // pieces that lie inside one another become single regions.
-            var breps = Brep.CreatePlanarBreps(filler_parts, MERGE_THRESHOLD);
+            // pieces that lie inside one another become single regions. Outlines that make no
+            // face (none, or only open ones) give no part.
+            var breps = Brep.CreatePlanarBreps(filler_parts, MERGE_THRESHOLD) ?? new Brep[0];
 
             var countCurveList = new CurveList();
             foreach (var brep in breps)
@@ -84,6 +90,11 @@ namespace Telletra.Util
             if (sheet != null)
             {
                 countCurveList.Add(sheet);
+            }
+            // Only open outlines and no sheet leave nothing to export.
+            if (countCurveList.Count == 0)
+            {
+                return null;
             }
 
             var boundingBox = RhinoUtilities.GetObjectsBoundingBox(countCurveList, false);

@@ -277,14 +277,12 @@ namespace Telletra.Util
 				{
 					Transform matrixTransform = Transform.Identity;
 					// SVG matrix(a b c d e f) maps x' = a x + c y + e and y' = b x + d y + f.
-					// These assignments are kept as written; adjust them together with the SVG
-					// layout.
 					matrixTransform.M00 = svgMatrix.Points[0];
-					matrixTransform.M01 = svgMatrix.Points[1];
-					matrixTransform.M10 = svgMatrix.Points[2];
+					matrixTransform.M10 = svgMatrix.Points[1];
+					matrixTransform.M01 = svgMatrix.Points[2];
 					matrixTransform.M11 = svgMatrix.Points[3];
-					matrixTransform.M20 = svgMatrix.Points[4];
-					matrixTransform.M21 = svgMatrix.Points[5];
+					matrixTransform.M03 = svgMatrix.Points[4];
+					matrixTransform.M13 = svgMatrix.Points[5];
 					t *= matrixTransform;
 				}
 				else if (transform is SvgShear)

@@ -75,7 +75,8 @@ namespace Telletra.Util
             // The mapping uses every passed curve, so an object filtered out by layer can still be
             // recorded against a brep.
             var planarCurveDic = CreatePlanarCurveMapping(allPartObjects);
-            var breps = Brep.CreatePlanarBreps(ToPlanarCurves(uniqueCurveObjects), tolerance);
+            // No face at all (only open curves, or none left by the layer filter) gives no part.
+            var breps = Brep.CreatePlanarBreps(ToPlanarCurves(uniqueCurveObjects), tolerance) ?? new Brep[0];
             
             var breps2Curves = FindOriginalCurvesForBreps(breps, planarCurveDic);
             
@@ -185,9 +186,9 @@ namespace Telletra.Util
                 ? groupCurveObjects.FindAll(o => o.Attributes.LayerIndex == doc.Layers.CurrentLayerIndex) 
                 : groupCurveObjects;
 
-                var breps = Brep.CreatePlanarBreps(ToPlanarCurves(allowedCurveObjects), tolerance);
-                // With several regions the outer one has to be picked; a null result skips the
-                // group with a message.
+                var breps = Brep.CreatePlanarBreps(ToPlanarCurves(allowedCurveObjects), tolerance) ?? new Brep[0];
+                // With several regions (or none) the outer one has to be picked; a null result
+                // skips the group with a message.
                 Brep outerBrep = breps.Length == 1
                     ? breps[0]
                     : NestingUtilities.GetOuterBrep(breps, tolerance);
@@ -201,6 +202,11 @@ namespace Telletra.Util
                 // excluded from the geometry.
                 var curveObjectList = groupCurveObjects.ToList();
                 var partGeometry = NestingUtilities.ConvertBrepToPartGeometry(outerBrep, MERGE_THRESHOLD);
+                if (partGeometry == null)
+                {
+                    Console.WriteLine("Error: Some PartGeometry could not be created. Ignoring it in nesting.");
+                    continue;
+                }
                 var part = new Part { ScopeId = Guid.NewGuid().ToString(), Geometry = partGeometry };
             
                 conversionResult.GeometryBreps.Add(outerBrep);

@@ -87,9 +87,9 @@ namespace Telletra.Util
                 //cleanup
                 doc.Layers.Purge(tempLayer, true);
                 RhinoUtilities.UnlockObjects(unlockedObjects, doc);
+                doc.NamedViews.Restore(tmpViewIndex, origActiveView, false);
             }
 
-            doc.NamedViews.Restore(tmpViewIndex, origActiveView, false);
             Console.WriteLine(svg.InnerXml);
             return Svg.SvgDocument.FromSvg<Svg.SvgDocument>(svg.InnerXml);
         }

@@ -23,12 +23,13 @@ namespace Telletra.Util
 		
 	    /// <summary>
 	    /// Adds a straight segment from the end to the start, then joins and closes within the
-	    /// tolerance. The curve is replaced only when this gives one closed curve.
+	    /// tolerance. The curve is replaced only when this gives one closed curve; a closed curve is
+	    /// kept as it is.
 	    /// </summary>
 	    public static bool CloseCurve(ref Curve curve, double closedTolerance)
 	    {
 		    
-		    if (!curve.IsClosed || !curve.IsPeriodic)
+		    if (!curve.IsClosed)
 		    {
 			    Line l = new Line(curve.PointAtStart, curve.PointAtEnd);
 
@@ -43,7 +44,7 @@ namespace Telletra.Util
 				    return true;
 			    }
 		    }
-		    return false;
+		    return curve.IsClosed;
 	    }
 		
 
@@ -117,8 +118,7 @@ namespace Telletra.Util
 		
 		
 		/// <summary>
-		/// Points and knots are compared by position; IndexOf returns the first equal entry, so
-		/// repeated knots are matched against the first one's index.
+		/// Points and knots are compared index by index.
 		/// </summary>
 		public static bool NurbsCurvesEqual(NurbsCurve c1, NurbsCurve c2, double epsilon = 0.1)
 		{
@@ -126,15 +126,15 @@ namespace Telletra.Util
 			if (c1.Order != c2.Order) return false;
 			//sanity check of control points
 			if (c1.Points.Count != c2.Points.Count) return false;
-			foreach (ControlPoint cp in c1.Points)
+			for (int i = 0; i < c1.Points.Count; i++)
 			{
-				if (!cp.EpsilonEquals(c2.Points[c1.Points.IndexOf(cp)], epsilon)) return false;
+				if (!c1.Points[i].EpsilonEquals(c2.Points[i], epsilon)) return false;
 			}
 			//sanity check knot vector
 			if(c1.Knots.Count!=c2.Knots.Count) return false;
-			foreach (var knot in c1.Knots)
+			for (int i = 0; i < c1.Knots.Count; i++)
 			{
-				if (!NestingUtilities.NearlyEqualRelative(knot, c2.Knots[c1.Knots.IndexOf(knot)])) return false;
+				if (!NestingUtilities.NearlyEqualRelative(c1.Knots[i], c2.Knots[i])) return false;
 			}
 
 

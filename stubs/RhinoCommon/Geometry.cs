@@ -520,7 +520,8 @@ namespace Rhino.Geometry
         public List<Surface> Surfaces => new List<Surface> { new Surface(Plane.WorldXY) };
 
         /// <summary>Groups closed curves by containment: a curve inside an even number of others is
-        /// an outer loop, one inside an odd number a hole of the loop that holds it.</summary>
+        /// an outer loop, one inside an odd number a hole of the loop that holds it. Null when no
+        /// face can be made, as in Rhino.</summary>
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
             var loops = new List<Curve>();
@@ -537,7 +538,7 @@ namespace Rhino.Geometry
                 var owner = breps.Keys.FirstOrDefault(o => depth[o] == depth[hole] - 1 && o.Contains(hole));
                 if (owner != null) breps[owner].Holes.Add(hole);
             }
-            return breps.Values.ToArray();
+            return breps.Count == 0 ? null : breps.Values.ToArray();
         }
 
         public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner)

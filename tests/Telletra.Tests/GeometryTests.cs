@@ -16,9 +16,9 @@ namespace Telletra.Tests
 {
     public class NestingUtilitiesTests
     {
-        private static List<PolyCurve> Convert(string d) =>
+        private static List<PolyCurve> Convert(string d, string transform = "") =>
             NestingUtilities.ConvertPathToPolyCurve((SvgPath)SvgDocument.FromSvg<SvgDocument>(
-                $"<svg xmlns=\"http://www.w3.org/2000/svg\"><path id=\"p\" d=\"{d}\"/></svg>").GetElementById("p"));
+                $"<svg xmlns=\"http://www.w3.org/2000/svg\"><path id=\"p\" {transform} d=\"{d}\"/></svg>").GetElementById("p"));
 
         private static List<Point3d> Points(Curve c)
         {
@@ -61,6 +61,14 @@ namespace Telletra.Tests
         }
 
         [Fact]
+        public void MatrixTransformTurnsAndMovesThePath()
+        {
+            var line = Points(Convert("M 0 0 L 10 0", "transform=\"matrix(0 1 -1 0 5 7)\"")[0]);
+
+            Assert.Equal(new[] { (5.0, 7.0, 0.0), (5.0, 17.0, 0.0) }, line.Select(p => (p.X, p.Y, p.Z)));
+        }
+
+        [Fact]
         public void CurveToPathMirrorsYAndClosesThePath()
         {
             var rectangle = new Rectangle3d(Plane.WorldXY, new Point3d(0, 0, 0), new Point3d(10, 5, 0)).ToNurbsCurve();
@@ -84,10 +92,15 @@ namespace Telletra.Tests
             RhinoDoc.ActiveDoc = Doc;
         }
 
-        public CurveObject Rectangle(string name, double x0, double y0, double x1, double y1, int group = -1)
+        public CurveObject Rectangle(string name, double x0, double y0, double x1, double y1, int group = -1) =>
+            Add(name, new Rectangle3d(Plane.WorldXY, new Point3d(x0, y0, 0), new Point3d(x1, y1, 0)).ToNurbsCurve(), group);
+
+        public CurveObject Line(string name, double x0, double y0, double x1, double y1, int group = -1) =>
+            Add(name, new Line(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0)).ToNurbsCurve(), group);
+
+        private CurveObject Add(string name, Curve curve, int group)
         {
-            var id = Doc.Objects.AddCurve(new Rectangle3d(Plane.WorldXY, new Point3d(x0, y0, 0), new Point3d(x1, y1, 0)).ToNurbsCurve(),
-                new ObjectAttributes { Name = name });
+            var id = Doc.Objects.AddCurve(curve, new ObjectAttributes { Name = name });
             if (group >= 0) Doc.Groups.AddToGroup(group, id);
             return (CurveObject)Doc.Objects.FindId(id);
         }
@@ -136,6 +149,19 @@ namespace Telletra.Tests
             drawing.Rectangle("second", 20, 0, 30, 10, group);
 
             var result = new PartConverter(0.001).CreatePartsFromRhinoCurveObjects(new List<CurveObject> { first }, false, drawing.Doc);
+
+            Assert.Empty(result.PartMapping);
+        }
+
+        [Fact]
+        public void CurvesThatMakeNoFaceMakeNoPart()
+        {
+            var drawing = new TestDrawing();
+            int group = drawing.Doc.Groups.Add();
+            var single = drawing.Line("single", 0, 0, 10, 0);
+            var grouped = drawing.Line("grouped", 0, 20, 10, 20, group);
+
+            var result = new PartConverter(0.001).CreatePartsFromRhinoCurveObjects(new List<CurveObject> { single, grouped }, false, drawing.Doc);
 
             Assert.Empty(result.PartMapping);
         }

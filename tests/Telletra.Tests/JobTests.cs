@@ -16,7 +16,8 @@ namespace Telletra.Tests
             "curve g1 Default closed 1400,0 1500,0 1500,50 1400,50 group A\n" +
             "curve g2 Default closed 1410,10 1420,10 1420,20 1410,20 group A\n" +
             "curve big Default closed 0,600 1200,600 1200,700 0,700\n" +
-            "curve inside Default closed 100,100 300,100 300,200 100,200\n";
+            "curve inside Default closed 100,100 300,100 300,200 100,200\n" +
+            "curve scribble Default open 400,300 600,300\n";
 
         private static string NewDrawing()
         {
@@ -166,6 +167,13 @@ namespace Telletra.Tests
                 Assert.Contains("curve filler1_", drawing);
                 Assert.DoesNotContain(" sheet closed", drawing);
                 Assert.True(File.Exists(Path.Combine(dir, "drawing_telletra_partslist.csv")));
+                using (var rhino = new RhinoHost(NewDrawing(), services.Url).SignIn())
+                {
+                    rhino.Send("debug_telletra_fillerpartnesting", "").WaitFor("Select your parts");
+                    rhino.Send("").WaitFor("debug_telletra_fillerpartnesting: Cancel");
+                    rhino.Send("debug_telletra_fillerpartnesting", "", "sheet scribble").WaitFor("== Nesting Information ==");
+                    Assert.DoesNotContain("exception", rhino.Output);
+                }
             }
         }
     }
