@@ -23,7 +23,7 @@ namespace Telletra.Util
     /// </summary>
     public class FillerPartNestingHandler
     {
-        private readonly Color SHEET_LAYER_LAYER_COLOR = Color.FromArgb(220, 220, 220);
+        private readonly Color SHEET_LAYER_COLOR = Color.FromArgb(220, 220, 220);
         private readonly Color FILLER_PART_LAYER_COLOR = Color.FromArgb(0, 150, 0);
 
         private const string SHEET_LAYER_NAME = "sheet";
@@ -274,7 +274,7 @@ namespace Telletra.Util
                 layerId,
                 includeSheet,
                 SHEET_LAYER_NAME,
-                SHEET_LAYER_LAYER_COLOR,
+                SHEET_LAYER_COLOR,
                 mirrorYAxis);
 
             return true;

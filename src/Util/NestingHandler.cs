@@ -18,7 +18,7 @@ namespace Telletra.Util
     public class NestingHandler
     {
         private const string SHEET_LAYER_NAME = "sheet";
-        private readonly Color SHEET_LAYER_LAYER_COLOR = Color.FromArgb(220, 220, 220);
+        private readonly Color SHEET_LAYER_COLOR = Color.FromArgb(220, 220, 220);
 
         private readonly RegularNestingNestingApiAdapter apiAdapter;
         private readonly FillerPartNestingHandler fillerPartNestingHandler;
@@ -358,7 +358,7 @@ namespace Telletra.Util
             ObjectAttributes attributes = doc.CreateDefaultAttributes();
             // The new sheet goes on its own "sheet" layer, which CreateLayer is given a name and
             // colour for.
-            attributes.LayerIndex = RhinoUtilities.CreateLayer(SHEET_LAYER_NAME, SHEET_LAYER_LAYER_COLOR, doc);
+            attributes.LayerIndex = RhinoUtilities.CreateLayer(SHEET_LAYER_NAME, SHEET_LAYER_COLOR, doc);
 
             Guid sheetId = doc.Objects.AddCurve(sheetRectangleCurve, attributes);
             return doc.Objects.FindId(sheetId);

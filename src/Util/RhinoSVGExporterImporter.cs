@@ -15,7 +15,7 @@ namespace Telletra.Util
 {
     public class RhinoSvgExporterImporter
     {
-        private readonly Color TEMP_LAYER_LAYER_COLOR = Color.FromArgb(255,255,255);
+        private readonly Color TEMP_LAYER_COLOR = Color.FromArgb(255,255,255);
         private const string TEMP_LAYER_NAME = "TELLETRA temporary";
         
         private const double SVG_EXPORT_DPI = 300.0;//API value
@@ -29,7 +29,7 @@ namespace Telletra.Util
         {
             //create temp layer
             var attrs = doc.CreateDefaultAttributes();
-            var tempLayer = RhinoUtilities.CreateLayer(TEMP_LAYER_NAME, TEMP_LAYER_LAYER_COLOR, doc);
+            var tempLayer = RhinoUtilities.CreateLayer(TEMP_LAYER_NAME, TEMP_LAYER_COLOR, doc);
             attrs.LayerIndex = tempLayer;
             
             // remember objects that are not locked
