@@ -84,9 +84,9 @@ namespace Telletra.Commands
                 return;
             }
 
-            (var svg, var sheetCorner, var placeCuttingPlansAtWorldOrigin, var cuttingPlanId, var cuttingPlanOptimizationId) = optimizationResult;
+            (var svg, var sheetCorner, var includeSheet, var cuttingPlanId, var cuttingPlanOptimizationId) = optimizationResult;
             // createNewLayer is false, so placed filler parts are added on the current layer.
-            fillerPartNestingHandler.PlaceFillerParts(svg, sheetCorner, doc, placeCuttingPlansAtWorldOrigin, createNewLayer: false);
+            fillerPartNestingHandler.PlaceFillerParts(svg, sheetCorner, doc, includeSheet, createNewLayer: false);
 
             fillerPartNestingHandler.DisplayNestingResultDialog(cuttingPlanId, cuttingPlanOptimizationId);
             // The parts list goes to a fixed file name, so a later run overwrites the earlier list

@@ -71,38 +71,38 @@ namespace Telletra.Util
             {
                 return null;
             }
-            var (sheet, filler_parts) = parseSheetAndParts(curves);
+            var (sheet, parts) = parseSheetAndParts(curves);
             // Turns the part outlines into faces, then rebuilds them as joined outer edges, so
             // pieces that lie inside one another become single regions. Outlines that make no
             // face (none, or only open ones) give no part.
-            var breps = Brep.CreatePlanarBreps(filler_parts, MERGE_THRESHOLD) ?? new Brep[0];
+            var breps = Brep.CreatePlanarBreps(parts, MERGE_THRESHOLD) ?? new Brep[0];
 
-            var countCurveList = new CurveList();
+            var exportCurveList = new CurveList();
             foreach (var brep in breps)
             {
                 foreach (var curve in Curve.JoinCurves(brep.DuplicateEdgeCurves(true)))
                 {
-                    countCurveList.Add(curve);
+                    exportCurveList.Add(curve);
                 }
             }
 
             // The sheet is exported as an outline only and is never made into a brep.
             if (sheet != null)
             {
-                countCurveList.Add(sheet);
+                exportCurveList.Add(sheet);
             }
             // Only open outlines and no sheet leave nothing to export.
-            if (countCurveList.Count == 0)
+            if (exportCurveList.Count == 0)
             {
                 return null;
             }
 
-            var boundingBox = RhinoUtilities.GetObjectsBoundingBox(countCurveList, false);
+            var boundingBox = RhinoUtilities.GetObjectsBoundingBox(exportCurveList, false);
             
             // add an additional margin to the bounding box
             boundingBox.Inflate(EXPORT_MARGIN);
             
-            var svgDocument = rhinoSvgExporterImporter.Export(countCurveList, boundingBox, doc);
+            var svgDocument = rhinoSvgExporterImporter.Export(exportCurveList, boundingBox, doc);
             
             // Strips rectangles with a near-zero stroke, which the exporter may add as an
             // artboard, so they are not nested as parts.
@@ -330,7 +330,7 @@ namespace Telletra.Util
         private Tuple<Curve, List<Curve>> parseSheetAndParts(IEnumerable<Curve> curves, float epsilon = 1.0f)
         {
             var boundingBox = RhinoUtilities.GetObjectsBoundingBox(curves, true);
-            var filler_parts = new List<Curve>();
+            var parts = new List<Curve>();
             Curve sheet = null;
 
             foreach (Curve c in curves)
@@ -348,11 +348,11 @@ namespace Telletra.Util
                 }
                 else
                 {
-                    filler_parts.Add(c);
+                    parts.Add(c);
                 }
             }
 
-            return new Tuple<Curve, List<Curve>>(sheet, filler_parts);
+            return new Tuple<Curve, List<Curve>>(sheet, parts);
         }
 
         protected void tryRemoveArtboard(ref SvgDocument doc, float epsilon = 0.001f)

@@ -163,7 +163,7 @@ namespace Telletra.Util
                 logger.Log("Error optimizing cutting plan.", Logger.LogLevel.Error);
                 return new NestingResult(false, null, null);
             }
-            (SvgDocument fillerPartSvg, Point3d origin, bool fillerPartExists, Guid cuttingPlanId, Guid cuttingPlanOptimizationId) = result;
+            (SvgDocument fillerPartSvg, Point3d origin, bool includeSheet, Guid cuttingPlanId, Guid cuttingPlanOptimizationId) = result;
 
             if (cancellationToken.IsCancellationRequested)
                 return new NestingResult(false, null, null);
@@ -173,7 +173,7 @@ namespace Telletra.Util
                 fillerPartSvg,
                 origin,
                 doc,
-                fillerPartExists,
+                includeSheet,
                 options.FillerPartsOnNewLayer,
                 true
             );

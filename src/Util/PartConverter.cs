@@ -226,8 +226,8 @@ namespace Telletra.Util
             {
                 int[] groups = selectedCurve.GetGroupList();
                 // A curve counts as grouped only when it belongs to exactly one group.
-                bool singleObject = !(groups == null || groups.Count() != 1);
-                if (!singleObject)
+                bool inSingleGroup = !(groups == null || groups.Count() != 1);
+                if (!inSingleGroup)
                 {
                     singleCurveObjects.Add(selectedCurve);
                     continue;
