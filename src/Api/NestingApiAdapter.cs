@@ -73,16 +73,16 @@ namespace Telletra.Api
                 throw new TemporaryNestingLimitException(parsed ? err.Description : "");
             }
 
-            var apiError = await response.Content.ReadAsStringAsync();
-            var parsed2 = apiError.TryParseJson(out ApiError err2);
-            if (response.StatusCode == System.Net.HttpStatusCode.BadRequest && parsed2 && err2.Error == OUTDATED_CLIENT_ERROR)
+            var errorContent = await response.Content.ReadAsStringAsync();
+            var errorParsed = errorContent.TryParseJson(out ApiError apiError);
+            if (response.StatusCode == System.Net.HttpStatusCode.BadRequest && errorParsed && apiError.Error == OUTDATED_CLIENT_ERROR)
             {
-                throw new UpdateRequiredException( err2.Description );
+                throw new UpdateRequiredException( apiError.Description );
             }
 
             RhinoApp.WriteLine("Error contacting the server: {0} {1}", response.StatusCode, response.ReasonPhrase);
-            if (apiError == null) apiError = "";
-            RhinoApp.WriteLine(apiError);
+            if (errorContent == null) errorContent = "";
+            RhinoApp.WriteLine(errorContent);
             throw new NestingApiException(
                 $"Error contacting the server: {response.StatusCode} {response.ReasonPhrase}");
         }

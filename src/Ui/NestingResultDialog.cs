@@ -46,8 +46,8 @@ namespace Telletra.Ui
 
         private TableLayout CreateMarketplaceLinkLayout(string marketplaceLink)
         {
-            var marketplaceLink1 = new Button { Text = "Sell filler parts on markteplace" };
-            marketplaceLink1.Click += (sender, e) =>
+            var marketplaceButton = new Button { Text = "Sell filler parts on markteplace" };
+            marketplaceButton.Click += (sender, e) =>
             {
                 // Opens the URL with the system's default handler.
                 Process.Start(marketplaceLink);
@@ -58,7 +58,7 @@ namespace Telletra.Ui
                 Padding = new Padding(5, 10, 5, 5),
                 Spacing = new Size(20, 5)
             };
-            marketplaceLinkLayout.Rows.Add(new TableRow(marketplaceLink1));
+            marketplaceLinkLayout.Rows.Add(new TableRow(marketplaceButton));
             return marketplaceLinkLayout;
         }
 
@@ -68,36 +68,36 @@ namespace Telletra.Ui
             var originalWaste = Math.Round(originalStats.Share * 100, 2);
             var optimizedWaste = Math.Round(optimizedStats.Share * 100, 2);
 
-            var layout1 = new TableLayout
+            var wasteLayout = new TableLayout
             {
                 Padding = new Padding(5, 10, 5, 5),
                 Spacing = new Size(20, 5)
             };
             // The format shows a plus sign for zero or gains and a minus for losses; the minus
             // section '#' rounds to a whole number, so -0.4 shows as "-".
-            layout1.Rows.Add(
+            wasteLayout.Rows.Add(
                 new TableRow(new[] { new TableCell(new Label { Text = "Waste" }), new TableCell(new Label { Text = (optimizedWaste - originalWaste).ToString("+0;-#") + " %" }) }));
-            layout1.Rows.Add(
+            wasteLayout.Rows.Add(
                 new TableRow(new[] { new TableCell(new Label { Text = " regular" }), new TableCell(new Label { Text = $"{originalWaste} %" }) }));
-            layout1.Rows.Add(
+            wasteLayout.Rows.Add(
                 new TableRow(new[] { new TableCell(new Label { Text = " with filler parts" }), new TableCell(new Label { Text = $"{optimizedWaste} %" }) }));
 
-            var layout2 = new TableLayout
+            var contourLengthLayout = new TableLayout
             {
                 Padding = new Padding(5, 10, 5, 5),
                 Spacing = new Size(20, 5)
             };
             // Positive means the filler-part nesting needs more cutting contour.
-            layout2.Rows.Add(
+            contourLengthLayout.Rows.Add(
                 new TableRow(new[] { new TableCell(new Label { Text = "Contour length" }), new TableCell(new Label { Text = (optimizedStats.ContourLength - originalStats.ContourLength).ToString("+0;-#") + " mm" }) }));
-            layout2.Rows.Add(
+            contourLengthLayout.Rows.Add(
                 new TableRow(new[] { new TableCell(new Label { Text = " regular" }), new TableCell(new Label { Text = $"{originalStats.ContourLength} mm" }) }));
-            layout2.Rows.Add(
+            contourLengthLayout.Rows.Add(
                 new TableRow(new[] { new TableCell(new Label { Text = " with filler parts" }), new TableCell(new Label { Text = $"{optimizedStats.ContourLength} mm" }) }));
 
             var statsLayout = new DynamicLayout
             {
-                Rows = { layout1, layout2 }
+                Rows = { wasteLayout, contourLengthLayout }
             };
             return statsLayout;
         }

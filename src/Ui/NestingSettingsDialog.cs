@@ -45,10 +45,10 @@ namespace Telletra.Ui
         CheckBox toolCheckbox;
         const bool SHOW_TOOL_SETTINGS = false;
 
-        public NestingSettingsDialog(Action<NestingConfig, MaterialConfig, ToolConfig> startStartNestingCallback)
+        public NestingSettingsDialog(Action<NestingConfig, MaterialConfig, ToolConfig> startNestingCallback)
         {
 
-            StartNestingCallback = startStartNestingCallback;
+            StartNestingCallback = startNestingCallback;
 
             startNestingButton = new Button { Text = "Start Nesting" };
             startNestingButton.Focus();

@@ -64,16 +64,16 @@ namespace Telletra.Util
             
             //capture sheet SVG
             var size = new Size((int)(svgBounds.Width*SVG_EXPORT_DPMM), (int)(svgBounds.Height*SVG_EXPORT_DPMM));
-            var scs = new Rhino.Display.ViewCaptureSettings(doc.Views.ActiveView, size, SVG_EXPORT_DPI)
+            var captureSettings = new Rhino.Display.ViewCaptureSettings(doc.Views.ActiveView, size, SVG_EXPORT_DPI)
             {
                 DrawLockedObjects = false
             };
-            scs.SetModelScaleToValue(1);
+            captureSettings.SetModelScaleToValue(1);
 
             XmlDocument svg;
             try
             {
-                svg = ViewCapture.CaptureToSvg(scs);
+                svg = ViewCapture.CaptureToSvg(captureSettings);
             }
             catch (Exception e)
             {
