@@ -155,15 +155,15 @@ namespace Telletra.Ui
                 // A protocol error means the server answered and rejected the request, which is
                 // reported as wrong credentials.
                 case IdentityModel.Client.ResponseErrorType.Protocol:
-                    messageBox.Text = "Username/password incorrect!";
+                    messageBox.Text = TokenResponse.PROTOCOL_ERROR_DESCRIPTION;
                     break;
                 // An exception error means no usable response arrived, which is reported as a
                 // connection problem.
                 case IdentityModel.Client.ResponseErrorType.Exception:
-                    messageBox.Text = "There was a problem connecting you to the internet!";
+                    messageBox.Text = TokenResponse.EXCEPTION_ERROR_DESCRIPTION;
                     break;
                 default:
-                    messageBox.Text = "An unknown error occured!";
+                    messageBox.Text = TokenResponse.UNKNOWN_ERROR_DESCRIPTION;
                     break;
             }
         }
