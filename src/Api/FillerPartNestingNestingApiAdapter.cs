@@ -44,8 +44,7 @@ namespace Telletra.Api
         public async Task<System.Guid?> CreateCuttingPlanGeometry(SvgDocument cuttingPlanDocument, string fileName, string clientPlatformVersion)
         {
             var formData = buildGeometryFormData(getStringForSvgDoc(cuttingPlanDocument), fileName, clientPlatformVersion);
-            var id = Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(CUTTING_PLAN_GEOMETRY_ENDPOINT, formData)));
-            return id;
+            return Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(CUTTING_PLAN_GEOMETRY_ENDPOINT, formData)));
         }
 
         /// <summary>
@@ -63,9 +62,7 @@ namespace Telletra.Api
                 CutSpeed = cutSpeed
             };
             var body = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
-            var id = Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(CUTTING_PLAN_ENDPOINT, body)));
-
-            return id;
+            return Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(CUTTING_PLAN_ENDPOINT, body)));
         }
 
         /// <summary>
@@ -81,9 +78,7 @@ namespace Telletra.Api
             };
             
             var content = new StringContent(JsonConvert.SerializeObject(postBody), Encoding.UTF8, "application/json");
-            var cuttingPlanOptimizationId = Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(CUTTING_PLAN_OPTIMIZATION_ENDPOINT, content)));
-
-            return cuttingPlanOptimizationId;
+            return Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(CUTTING_PLAN_OPTIMIZATION_ENDPOINT, content)));
         }
 
         /// <summary>
@@ -103,7 +98,7 @@ namespace Telletra.Api
 
             var content = new StringContent(serialized, Encoding.UTF8, "application/json");
 
-            var response = await PatchRequest(CUTTING_PLAN_OPTIMIZATION_ENDPOINT + $"/{cuttingPlanOptimizationId}", content);
+            await PatchRequest(CUTTING_PLAN_OPTIMIZATION_ENDPOINT + $"/{cuttingPlanOptimizationId}", content);
         }
 
         /// <summary>

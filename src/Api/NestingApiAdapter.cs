@@ -124,8 +124,7 @@ namespace Telletra.Api
             if (response.IsSuccessStatusCode)
             {
                 response.EnsureSuccessStatusCode();
-                var responseObj = await response.Content.ReadAsStringAsync();
-                return responseObj;
+                return await response.Content.ReadAsStringAsync();
             }
             
             RhinoApp.WriteLine("Error contacting the server: {0} {1}", response.StatusCode, response.ReasonPhrase);

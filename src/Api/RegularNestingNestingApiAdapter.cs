@@ -38,9 +38,7 @@ namespace Telletra.Api
         public async Task<Guid> CreateNestingOrder(NestingOrder order)
         {
             var body = new StringContent(JsonConvert.SerializeObject(order), Encoding.UTF8, "application/json");
-            var nestingOrderId = Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(NESTING_ORDER_ENDPOINT, body)));
-            
-            return nestingOrderId;
+            return Guid.Parse(JsonConvert.DeserializeObject<string>(await PostRequest(NESTING_ORDER_ENDPOINT, body)));
         }
 
         /// <summary>

@@ -31,8 +31,7 @@ public class AuthenticationUtils
         // Second dot-separated segment is the payload; a string without a dot throws here.
         var base64 = idToken.Split('.')[1];
         base64 = Base64UrlDecode(base64);
-        var token = JObject.Parse(base64);
-        return token;
+        return JObject.Parse(base64);
     }
 
     private static string Base64UrlDecode(string s)
@@ -42,7 +41,6 @@ public class AuthenticationUtils
         // 12 gets none.
         s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
         var byteArray = Convert.FromBase64String(s);
-        var decoded = Encoding.UTF8.GetString(byteArray, 0, byteArray.Length);
-        return decoded;
+        return Encoding.UTF8.GetString(byteArray, 0, byteArray.Length);
     }
 }

@@ -95,11 +95,10 @@ namespace Telletra.Ui
             contourLengthLayout.Rows.Add(
                 new TableRow(new[] { new TableCell(new Label { Text = " with filler parts" }), new TableCell(new Label { Text = $"{optimizedStats.ContourLength} mm" }) }));
 
-            var statsLayout = new DynamicLayout
+            return new DynamicLayout
             {
                 Rows = { wasteLayout, contourLengthLayout }
             };
-            return statsLayout;
         }
 
         private TableLayout CreateButtonLayout(WasteStats originalStats, WasteStats optimizedStats)

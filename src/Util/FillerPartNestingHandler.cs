@@ -118,7 +118,6 @@ namespace Telletra.Util
             
             try
             {
-                cuttingPlanGeometryId = null;
                 // The plan, optimization and SVG download all need this geometry id, so it must be
                 // created first.
                 await Task.Run(async () => cuttingPlanGeometryId = await fillerPartNestingNestingApiAdapter.CreateCuttingPlanGeometry(
@@ -219,7 +218,6 @@ namespace Telletra.Util
             Guid? cuttingPlanId = null;
             Guid? cuttingPlanOptimizationId = null;
             Guid? optimizedCuttingPlanGeometryId = null;
-            var optimizedGeometrySvg = "";
 
             try
             {
@@ -236,10 +234,9 @@ namespace Telletra.Util
                 await Task.Run(async () => optimizedCuttingPlanGeometryId = await fillerPartNestingNestingApiAdapter.
                     GetOptimizedCuttingPlanGeometry(cuttingPlanOptimizationId.Value));
                 
-                await Task.Run(async () => optimizedGeometrySvg = await fillerPartNestingNestingApiAdapter.
+                await Task.Run(async () => svgString = await fillerPartNestingNestingApiAdapter.
                     GetCuttingPlanGeometryData(optimizedCuttingPlanGeometryId.Value, true, false));
 
-                svgString = optimizedGeometrySvg;
                 logger.Log("Optimized svg string: " + svgString, Logger.LogLevel.Debug);
             }
             catch (Exception e)

@@ -72,8 +72,8 @@ namespace Telletra.Util
             }
 
             NestingParamsDto nestingParams = new NestingParamsDto(
-                (float) nestingConfig.PartDistance,
-                (float) nestingConfig.PartSheetDistance,
+                nestingConfig.PartDistance,
+                nestingConfig.PartSheetDistance,
                 nestingConfig.RotationStepsAsInt()
             );
             NestingOrder nestingOrder = new NestingOrder()
@@ -230,11 +230,11 @@ namespace Telletra.Util
                 // move rhino object
                 Transform xMirrorMatrix = Transform.Mirror(Plane.WorldZX);
                 Transform positioningMatrix = Transform.Translation(
-                    (double) partPositioningTransformation.Translation.X,
-                    (double) partPositioningTransformation.Translation.Y,
+                    partPositioningTransformation.Translation.X,
+                    partPositioningTransformation.Translation.Y,
                     0);
                 Transform rotationMatrix = Transform.Rotation(
-                    Rhino.RhinoMath.ToRadians((double) partPositioningTransformation.Rotation),
+                    Rhino.RhinoMath.ToRadians(partPositioningTransformation.Rotation),
                     new Vector3d(0, 0, 1),
                     new Point3d(0, 0, 0)
                 );
