@@ -558,7 +558,7 @@ namespace Telletra.Util
 		private static float[] arcToBeziers(double angleStart, double angleExtent)
 		{
 			// Doesn't really matter which throw out of 2 is divided by angleExtent
-			// Results should be equal, e.g ‚Äì-3 * 3.14 / angleExtent == 3 * 3.14 / angleExtent
+			// Results should be equal, e.g. -3 * 3.14 / angleExtent == 3 * 3.14 / angleExtent
 			var numSegments = (int)Math.Ceiling(Math.Abs(angleExtent) * 2.0 / Math.PI);
 
 			var angleIncrement = (angleExtent / numSegments);
