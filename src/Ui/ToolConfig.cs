@@ -14,12 +14,9 @@ namespace Telletra.Ui
         public static readonly string DEFAULT_TYPE = "";
         public static readonly int DEFAULT_SIZE = 0;
 
-        /// <summary>
-        /// Not used for reading or saving here.
-        /// </summary>
         const string TOOL_KEY = "tool";
-        const string TYPE_KEY = "tool_type";
-        const string SIZE_KEY = "tool_size";
+        const string TYPE_KEY = TOOL_KEY + "_type";
+        const string SIZE_KEY = TOOL_KEY + "_size";
 
         public ToolConfig()
         {
