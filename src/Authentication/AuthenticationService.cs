@@ -86,7 +86,6 @@ public class AuthenticationService
         }
         catch (MsalUiRequiredException)
         {
-            result = null;
             return new Tuple<bool, UserContext>(false, result);
         }
 
@@ -99,13 +98,11 @@ public class AuthenticationService
     /// </summary>
     public UserContext SignOutSync()
     {
-        var store = Task.Run(() => _pca.GetAccountsAsync());
-        var accounts = store.Result;
+        var accounts = Task.Run(() => _pca.GetAccountsAsync()).Result;
         while (accounts.Any())
         {
             Task.Run(() => _pca.RemoveAsync(accounts.FirstOrDefault())).Wait();
-            store = Task.Run(() => _pca.GetAccountsAsync());
-            accounts = store.Result;
+            accounts = Task.Run(() => _pca.GetAccountsAsync()).Result;
         }
 
         return new UserContext { IsLoggedOn = false };
@@ -122,8 +119,7 @@ public class AuthenticationService
 
     private UserContext SignInInteractively()
     {
-        var store = Task.Run(() => _pca.GetAccountsAsync(authenticationConfig.PolicySignUpSignIn));
-        var accounts = store.Result;
+        var accounts = Task.Run(() => _pca.GetAccountsAsync(authenticationConfig.PolicySignUpSignIn)).Result;
 
         // Embedded web view; the current account, if any, is passed as a hint.
         var result = Task.Run(() => _pca.AcquireTokenInteractive(apiScopes).WithUseEmbeddedWebView(true).WithAccount(accounts.FirstOrDefault()).ExecuteAsync()).Result;
